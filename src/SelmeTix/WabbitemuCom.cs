@@ -28,12 +28,13 @@ namespace SelmeTix
 			Object COMObject = null;
 
 			// Creating the class by CLSID attaches to an instance that must already be running.
-			// One specific error is reported as "not running" and all others are rethrown
-			// unchanged.
+			// One specific error, even when wrapped by the reflection call, is reported as "not
+			// running" and all others are rethrown unchanged.
 			try { COMObject = Activator.CreateInstance(Type.GetTypeFromCLSID(Class)); }
-			catch (COMException ex)
+			catch (Exception e)
 			{
-				if (ex.ErrorCode == -2147221164) throw new System.InvalidOperationException("Wabbitemu is not running.");
+				COMException ex = (e is System.Reflection.TargetInvocationException ? e.InnerException : e) as COMException;
+				if (ex != null && ex.ErrorCode == -2147221164) throw new System.InvalidOperationException("Wabbitemu is not running.");
 				else throw;
 			}
 			// The cast asks the object for IWabbitemu. Only the one HRESULT checked here is
@@ -151,13 +152,14 @@ namespace SelmeTix
 	/// PreserveSig hands back HRESULTs as int instead of throwing, which is why every caller passes
 	/// them to ThrowExceptionForHR.
 	/// </summary>
+	[ComImport]
 	[Guid("13b5c004-4377-4c94-a8f9-efc1fdaeb31c")]
 	[InterfaceType(ComInterfaceType.InterfaceIsIUnknown)]
 	public interface IWabbitemu
 	{
 		[PreserveSig] int ShowMessage();
-		[PreserveSig] int GetState(uint uSlot, out Z80State state);
-		[PreserveSig] int SetState(uint uSlot, Z80State state);
+		[PreserveSig] int GetState(uint uSlot, [MarshalAs(UnmanagedType.LPStruct)] out Z80State state);
+		[PreserveSig] int SetState(uint uSlot, [MarshalAs(UnmanagedType.LPStruct)] Z80State state);
 		[PreserveSig] int KeyPress(uint uSlot, Keys vk);
 		[PreserveSig] int KeyRelease(uint uSlot, Keys vk);
 		[PreserveSig] int ReadMem(uint uSlot, UInt16 address, out byte value);

@@ -67,7 +67,7 @@ namespace DrateNia.WabbitemuFrontEnd
 			ColorPalette pal = this.Screen.Palette;
 			// Entry 0 is the "to" colour, and each higher index moves i/256 of the way toward
 			// "from", so index 128 lands halfway.
-			for (int i = 0; i < 255; i++)
+			for (int i = 0; i < 256; i++)
 				pal.Entries[i] = Color.FromArgb(255,
 					(from.R - to.R) * i / 256 + to.R,
 					(from.G - to.G) * i / 256 + to.G,
