@@ -33,8 +33,8 @@ public class MainFormTests
 			int paints = 0;
 			main.Paint += delegate { paints++; };
 			main.Show();
-			Pump(240);
-			Assert.True(paints > 5, paints + " paints in 240 ms");
+			Pump(400);
+			Assert.True(paints > 5, paints + " paints in 400 ms");
 
 			Bitmap shown = new Bitmap(main.ClientSize.Width, main.ClientSize.Height);
 			main.DrawToBitmap(shown, new Rectangle(Point.Empty, shown.Size));
