@@ -27,20 +27,20 @@ typedef struct {
 	Calc *calc;
 } Wabbitemu;
 
+static uint32_t AddRef(Wabbitemu *self)
+{
+	return __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST);
+}
+
 static HRESULT QueryInterface(Wabbitemu *self, const GUID *iid, void **object)
 {
 	if (memcmp(iid, &IID_IUnknown, sizeof(GUID)) && memcmp(iid, &IID_IWabbitemu, sizeof(GUID))) {
 		*object = NULL;
 		return E_NOINTERFACE;
 	}
-	__atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST);
+	AddRef(self);
 	*object = self;
 	return S_OK;
-}
-
-static uint32_t AddRef(Wabbitemu *self)
-{
-	return __atomic_add_fetch(&self->refs, 1, __ATOMIC_SEQ_CST);
 }
 
 static uint32_t Release(Wabbitemu *self)
