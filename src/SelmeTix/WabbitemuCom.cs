@@ -24,17 +24,15 @@ namespace SelmeTix
 		// Constructor
 		public Wabbitemu()
 		{
-			Guid Class = new Guid("8cc953bc-a879-492b-ad22-a2f4dfcd0e19");
 			Object COMObject = null;
 
 			// Creating the class by CLSID attaches to an instance that must already be running.
-			// One specific error, even when wrapped by the reflection call, is reported as "not
-			// running" and all others are rethrown unchanged.
-			try { COMObject = Activator.CreateInstance(Type.GetTypeFromCLSID(Class)); }
-			catch (Exception e)
+			// One specific error is reported as "not running" and all others are rethrown
+			// unchanged.
+			try { COMObject = new WabbitemuClass(); }
+			catch (COMException ex)
 			{
-				COMException ex = (e is System.Reflection.TargetInvocationException ? e.InnerException : e) as COMException;
-				if (ex != null && ex.ErrorCode == -2147221164) throw new System.InvalidOperationException("Wabbitemu is not running.");
+				if (ex.ErrorCode == -2147221164) throw new System.InvalidOperationException("Wabbitemu is not running.");
 				else throw;
 			}
 			// The cast asks the object for IWabbitemu. Only the one HRESULT checked here is
@@ -145,6 +143,16 @@ namespace SelmeTix
 				this.ComObject = null;
 			}
 		}
+	}
+
+	/// <summary>
+	/// The emulator's COM class. Creating it with new, not through reflection, lets Mono hand back
+	/// a failing CoCreateInstance as the COMException instead of aborting.
+	/// </summary>
+	[ComImport]
+	[Guid("8cc953bc-a879-492b-ad22-a2f4dfcd0e19")]
+	class WabbitemuClass
+	{
 	}
 
 	/// <summary>
